@@ -70,7 +70,7 @@ namespace spi_uart
             File.WriteAllBytes(file, arr);
         }
 
-        private static void ProgFlash(string p_file, string port, uint PageStart)
+        internal static void ProgFlash(string p_file, string port, uint PageStart)
         {
             byte[] arrBuff = new byte[100];
             SPI spi = new SPI(port);
