@@ -49,10 +49,10 @@ namespace spi_uart
             SPI spi = new SPI(port);
 
             byte[] b;
-            byte[] arr = new byte[4 * 1024 * 1024];
+            byte[] arr = new byte[4 * 1024 * 1024 / 528 * 528];
             int ctr = 0;
-            // The loop runs 4 * 1024 * 1024 / 528 = 7943 times, so the last 4 * 1024 * 1024 - 7943
-            // * 528 = 400 bytes of the buffer stay zero in the file.
+            // The buffer holds the 4 * 1024 * 1024 / 528 = 7943 whole pages that the loop reads, and
+            // nothing else.
             for (int page = 0; page < arr.Length / 528; page++)
             {
                 Thread.Sleep(100);

@@ -64,16 +64,16 @@ namespace spi_uart
                 mySerialPort.Write(cmd, 1, 1);
 
                 // A reply of 1 means the page was accepted and is then committed with 0x0D, which
-                // needs its own reply of 1. Any other first reply causes a second read, so the
-                // elseif consumes another byte before returning.
-                if (mySerialPort.ReadByte() == 1)
+                // needs its own reply of 1. A first reply of 3 means the page was refused.
+                int reply = mySerialPort.ReadByte();
+                if (reply == 1)
                 {
                     cmd[0] = 0x0D;
                     mySerialPort.Write(cmd, 0, 1);
                     if (mySerialPort.ReadByte() == 1)
                         return true;
                 }
-                else if (mySerialPort.ReadByte() == 3)
+                else if (reply == 3)
                 {
                     return false;
                 }
