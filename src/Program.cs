@@ -39,6 +39,12 @@ namespace spi_uart
             {
                 ReadFlash(file, port);
             }
+            else
+            {
+                Console.WriteLine("C = r (read) or w (write)");
+                Console.ReadKey();
+                return;
+            }
 
             Console.WriteLine("Transfer complete!");
             Console.ReadKey();
@@ -49,16 +55,22 @@ namespace spi_uart
             SPI spi = new SPI(port);
 
             byte[] b;
-            byte[] arr = new byte[4 * 1024 * 1024 / 528 * 528];
+            byte[] arr = new byte[8192 * 528];
             int ctr = 0;
-            // The buffer holds the 4 * 1024 * 1024 / 528 = 7943 whole pages that the loop reads, and
-            // nothing else.
+            // The buffer holds all 8192 pages of 528 bytes that the flash's 13-bit page numbers
+            // address, and the loop reads each of them.
             for (int page = 0; page < arr.Length / 528; page++)
             {
                 Thread.Sleep(100);
-                // at45_ReadPage returns null when the checksum fails or the port throws, so
-                // b.Length then throws here; nothing retries a bad page.
+                // at45_ReadPage returns null when the checksum fails or the port throws; the page
+                // is then read again, as ProgFlash sends a failed page again.
                 b = spi.at45_ReadPage((ushort)page);
+                if (b == null)
+                {
+                    Console.WriteLine("[ERR] Page: {0}, Read bytes: {1}", page, ctr);
+                    page--;
+                    continue;
+                }
 
                 for (int i = 0; i < b.Length; i++)
                     arr[ctr + i] = b[i];

@@ -40,7 +40,6 @@ namespace spi_uart
             mySerialPort.Write(buff, 0, 1);
             mySerialPort.Write(buff, 1, 1);
 
-            mySerialPort.ReadExisting();
             return (byte)mySerialPort.ReadByte();
         }
 
@@ -109,7 +108,7 @@ namespace spi_uart
             }
             catch
             {
-                return true;
+                return false;
             }
         }
 
