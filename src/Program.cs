@@ -84,7 +84,6 @@ namespace spi_uart
 
         internal static void ProgFlash(string p_file, string port, uint PageStart)
         {
-            byte[] arrBuff = new byte[100];
             SPI spi = new SPI(port);
 
             byte[] file = File.ReadAllBytes(p_file);
