@@ -55,7 +55,7 @@ namespace spi_uart
                 throw new IOException("no pseudo-terminal: error " + Marshal.GetLastWin32Error());
 
             PortName = Marshal.PtrToStringAnsi(ptsname(fd));
-            master = new FileStream(new SafeFileHandle((IntPtr)fd, true), FileAccess.ReadWrite, 1);
+            master = new FileStream(new SafeFileHandle(fd, true), FileAccess.ReadWrite, 1);
 
             Thread thread = new Thread(Serve);
             thread.IsBackground = true;
